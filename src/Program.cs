@@ -30,6 +30,11 @@ internal static class Program
         // Exception.
         AppDomain.CurrentDomain.UnhandledException += (_, a) => HandleUnhandledException(a.ExceptionObject as Exception);
         Runtime.MarshalManagedException += Runtime_MarshalManagedException;
+        // The sigaction layout is macOS's; elsewhere the runtime's own signal handling stays.
+        if (OperatingSystem.IsMacOS())
+        {
+            BeldaZo.NativeSignalHandler.Initialize();
+        }
 
         LpsSession.Initialize(NativeMethodsMac.GetHostIdStatic(), Environment.OSVersion.Version.ToString());
 

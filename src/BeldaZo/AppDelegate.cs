@@ -344,6 +344,12 @@ namespace BeldaZo
         #endregion
 
         #region INativeGui Implementation
+        public override void DidFinishLaunching(NSNotification notification)
+        {
+            this.ConstructStatusBarMenu();
+            this.ShowTrayIcon(true);
+        }
+
         private void ConstructStatusBarMenu()
         {
             this._statusItem = NSStatusBar.SystemStatusBar.CreateStatusItem(NSStatusItemLength.Variable);

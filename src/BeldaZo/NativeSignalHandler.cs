@@ -190,7 +190,7 @@ public static class NativeSignalHandler
             // managed shutdown.
             SystemSleepManager.Instance.Stop();
 
-            Service.SentryTelemetry.SendCrashReport(new NativeCrashException(crashReport.ToString()));
+            Zalbevan.Service.SentryTelemetry.SendCrashReport(new NativeCrashException(crashReport.ToString()));
 
             ScarifTelemetry.Instance.Flush();
 

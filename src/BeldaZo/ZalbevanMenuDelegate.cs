@@ -148,7 +148,7 @@ namespace BeldaZo
                 zalbevanVersion = Helpers.GetZalbevanApplicationVersion();
             }
 
-            versionMenuItem = new NSMenuItem(this.translations.FormatString("MenuItem.Quit", zalbevanVersion));
+            versionMenuItem = new NSMenuItem(this.translations.FormatString("MenuItem.Version", zalbevanVersion));
             this.menu.AddItem(versionMenuItem);
 
             this.menu.AddItem(NSMenuItem.SeparatorItem);
@@ -392,6 +392,56 @@ namespace BeldaZo
 
             this.AddDevicesMenuItems();
             this.AddZalbevan2DevicesMenuItems(ref holder);
+        }
+
+        /// <summary>
+        /// One item per Zalbevan2 device, with a submenu of image rotations (the current one
+        /// checked), locking to the current application (when there is one) and unlocking.
+        /// </summary>
+        private void AddZalbevan2DevicesMenuItems(ref SubmenuHolder holder)
+        {
+            var deviceType = DeviceType.Zalbevan2;
+            var currentApplicationName = this.zalbevanService.StateManager.GetCurrentApplicationName(deviceType);
+
+            foreach(var device in this.zalbevanService.ZalbevanService2.DeviceManager.GetDevices())
+            {
+                var deviceMenuItem = new NSMenuItem(this.translations.FormatString("MenuItem.Device", device.Type.GetDisplayName(), device.Id));
+                deviceMenuItem.Submenu = new NSMenu(deviceMenuItem.Title);
+                var deviceState = this.zalbevanService.StateManager.GetDeviceState(device.Id) as DeviceState20;
+
+                foreach(var imageRotation in new[] { 0, 90, 180, 270 })
+                {
+                    var rotateImageMenuItem = new RotateImageMenuItem(device.Id, imageRotation);
+                    var rotationMenuItem = new NSMenuItem(this.translations.FormatString("MenuItem.ImageRotation", imageRotation));
+                    rotationMenuItem.State = deviceState?.ImageRotation == imageRotation ? NSCellStateValue.On : NSCellStateValue.Off;
+                    rotationMenuItem.Activated += (o, e) =>
+                    {
+                        this.RotateImageMenuItemClick(rotateImageMenuItem);
+                    };
+                    deviceMenuItem.Submenu.AddItem(rotationMenuItem);
+                }
+
+                deviceMenuItem.Submenu.AddItem(NSMenuItem.SeparatorItem);
+
+                if(!currentApplicationName.IsNullOrEmpty())
+                {
+                    var lockMenuItem = new NSMenuItem(this.translations.FormatString("MenuItem.LockToApplication", currentApplicationName));
+                    lockMenuItem.Activated += (o, e) =>
+                    {
+                        this.LockPluginToolMenuItemClick(deviceType, currentApplicationName);
+                    };
+                    deviceMenuItem.Submenu.AddItem(lockMenuItem);
+                }
+
+                var unlockMenuItem = new NSMenuItem(this.translations.FormatString("MenuItem.Unlock"));
+                unlockMenuItem.Activated += (o, e) =>
+                {
+                    this.UnlockPluginToolMenuItemClick(deviceType);
+                };
+                deviceMenuItem.Submenu.AddItem(unlockMenuItem);
+
+                holder.Menu.AddItem(deviceMenuItem);
+            }
         }
 
         private void AddDevicesMenuItems()
