@@ -137,6 +137,9 @@ namespace BeldaZo.Tests
         [Fact]
         public void CounterEvents_AreQueuedOnceAndReset()
         {
+            // What the apps of other tests counted and queued goes out first.
+            ServiceTelemetrySender.TrackCounterEvents();
+            ScarifTelemetry.Instance.Flush();
             TestApp.ResetData();
             var state = new DeviceState20("CT-0001");
             state.SetImageRotation(90);
