@@ -8,7 +8,7 @@ namespace Zalbevan
     {
         public static Boolean EnsureFileDirectoryExists(String directory)
         {
-            return Try(() => Directory.CreateDirectory(directory), $"Could not create directory {directory}");
+            return Helpers.TryExecuteAction(() => Directory.CreateDirectory(directory));
         }
 
         public static Boolean FileExists(String path)
@@ -18,26 +18,12 @@ namespace Zalbevan
 
         public static Boolean CreateEmptyFile(String path)
         {
-            return Try(() => File.Create(path).Dispose(), $"Could not create file {path}");
+            return Helpers.TryExecuteAction(() => File.Create(path).Dispose());
         }
 
         public static Boolean DeleteFile(String path)
         {
-            return Try(() => File.Delete(path), $"Could not delete file {path}");
-        }
-
-        private static Boolean Try(Action action, String failure)
-        {
-            try
-            {
-                action();
-                return true;
-            }
-            catch (Exception e)
-            {
-                Tracer.Warning(failure, e);
-                return false;
-            }
+            return Helpers.TryExecuteAction(() => File.Delete(path));
         }
     }
 }

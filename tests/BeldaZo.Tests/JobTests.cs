@@ -11,6 +11,8 @@ namespace BeldaZo.Tests
 
     using AppKit;
 
+    using BeldaZo.Native;
+
     using Xunit;
 
     using Zalbevan;
@@ -80,7 +82,6 @@ namespace BeldaZo.Tests
             var profiles = Path.Combine(TestApp.DataDirectory, "Profiles.json");
             Process.Start("chown", $"daemon \"{profiles}\"").WaitForExit();
 
-            String errors = null;
             var printed = TestApp.Capture(() => TestApp.Launch());
 
             Assert.Contains("alert: SERVICE PERMISSIONS REQUEST!", printed);
@@ -92,14 +93,13 @@ namespace BeldaZo.Tests
 
             try
             {
-                errors = TestApp.Capture(() => TestApp.Launch(), errors: true);
+                Assert.Contains("EnsureConfigFolderPermissions script failed", TestApp.Capture(() => TestApp.Launch(), errors: true));
             }
             finally
             {
-                Environment.SetEnvironmentVariable("PATH", TestApp.Settings(TestApp.Home)["PATH"]);
+                TestApp.SetUp();
             }
 
-            Assert.Contains("EnsureConfigFolderPermissions script failed", errors);
             Assert.Equal("daemon", TestApp.Owner(profiles));
         }
 
@@ -150,19 +150,19 @@ namespace BeldaZo.Tests
                 "  ---\n  33751\n  33702\n  Zalbevan 2.4.1\n  ---\n  33525\n  33412\n",
                 menu);
 
-            // Without a Zalbevan2 device there is no profiles section.
+            // Without a Zalbevan2 device there is no profiles section; without the app, no version.
             Environment.SetEnvironmentVariable("ZALBEVAN_DEVICES", "Zalbevan1:L1-0001");
+            Environment.SetEnvironmentVariable("ZALBEVAN_APPLICATION_PATH", "/nonexistent/Zalbevan.app");
 
             try
             {
                 TestApp.Launch();
+                Assert.Equal("menu\n  36226\n  ---\n  33708\n  Zalbevan 1.0\n  ---\n  33751\n  33702\n  Zalbevan \n  ---\n  33525\n  33412\n", TestApp.Command("menu"));
             }
             finally
             {
-                Environment.SetEnvironmentVariable("ZALBEVAN_DEVICES", TestApp.Settings(TestApp.Home)["ZALBEVAN_DEVICES"]);
+                TestApp.SetUp();
             }
-
-            Assert.Equal("menu\n  36226\n  ---\n  33708\n  Zalbevan 1.0\n  ---\n  33751\n  33702\n  Zalbevan 2.4.1\n  ---\n  33525\n  33412\n", TestApp.Command("menu"));
         }
 
         [Fact]
@@ -259,7 +259,8 @@ namespace BeldaZo.Tests
                 }
 
                 var outbox = File.ReadAllText(Path.Combine(app.DataDirectory, "Telemetry", "outbox.jsonl"));
-                Assert.Contains("\"Event\":\"Session\"", outbox);
+                Assert.Contains($"\"Event\":\"Session\",", outbox);
+                Assert.Contains($"\"HostId\":\"{NativeMethodsMac.GetHostIdStatic()}\"", outbox);
                 Assert.Contains("\"Event\":\"ImageRotations\",", outbox);
             }
         }
