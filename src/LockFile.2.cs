@@ -21,8 +21,7 @@ internal static class LockFile
     private static readonly string LockFileName = Path.Combine(Zalbevan.Helpers.GetZalbevanDataDirectory(), ".appInstance.lock");
 
     [DllImport("libc", EntryPoint = "open", SetLastError = true)]
-    [SuppressGCTransition]
-    private static extern IntPtr open(
+    private static extern int open(
         [MarshalAs(UnmanagedType.LPUTF8Str)] string pathname,
         int flags);
 
@@ -30,8 +29,8 @@ internal static class LockFile
     private static extern IntPtr close(IntPtr fd);
 
     /// <summary>
-    /// Rebuilds the file from scratch and then opens it, so any lock file left by an earlier run is
-    /// replaced.
+    /// Empties the file and then opens it. A lock file left by an earlier run is kept, so a lock
+    /// that another instance holds on it is still in force.
     /// </summary>
     public static bool Lock()
     {
@@ -60,14 +59,7 @@ internal static class LockFile
             return false;
         }
 
-        // If the lock file exists from a previous run, delete it first
-        if (Zalbevan.IoHelpers.FileExists(LockFileName)) {
-            if (!DeleteLockFile()) {
-                return false;
-            }
-        }
-
-        // Create new empty lock file
+        // Create the lock file, or empty the one from a previous run
         if (!Zalbevan.IoHelpers.CreateEmptyFile(LockFileName)) {
             Zalbevan.Tracer.Warning("Error creating application lock file");
             return false;
@@ -123,10 +115,9 @@ internal static class LockFile
     {
         Zalbevan.Tracer.Trace("Close application lock file");
 
-        // Close fails when the file is missing, even if the descriptor is still open.
+        // The descriptor is closed even when the file is missing, so the lock is still released.
         if (!Zalbevan.IoHelpers.FileExists(LockFileName)) {
             Zalbevan.Tracer.Warning("Application lock file not found");
-            return false;
         }
 
         if (fd == IntPtr.Zero || fd == -1) {
@@ -135,6 +126,7 @@ internal static class LockFile
         }
 
         var r = close(fd);
+        fd = IntPtr.Zero;
 
         // On .NET, errno can be accessed as Marshal.GetLastPInvokeError() or Marshal.GetLastWin32Error()
         var err = Marshal.GetLastWin32Error();

@@ -19,8 +19,7 @@ internal static class LockFile
     );
 
     [DllImport("libc", EntryPoint = "open", SetLastError = true)]
-    [System.Runtime.InteropServices.SuppressGCTransitionAttribute()]
-    private static extern System.IntPtr open(
+    private static extern Int32 open(
         [MarshalAs(UnmanagedType.LPUTF8Str)] String path,
         Int32 flags
     );
@@ -31,7 +30,8 @@ internal static class LockFile
     private static System.IntPtr lockFd = IntPtr.Zero;
 
     /// <summary>
-    /// Always recreates the file before locking, so the lock is taken on a new empty file.
+    /// Empties the file before locking. A leftover file is kept, so a lock that another instance
+    /// holds on it is still in force.
     /// </summary>
     public static Boolean Lock()
     {
@@ -62,15 +62,6 @@ internal static class LockFile
         {
             Tracer.Warning($"Dev: Could not create the data directory.");
             return false;
-        }
-
-        // A leftover file is removed first. A failed delete aborts the lock.
-        if (IoHelpers.FileExists(LockFilePath))
-        {
-            if (!DeleteLockFile())
-            {
-                return false;
-            }
         }
 
         if (!IoHelpers.CreateEmptyFile(LockFilePath))
@@ -131,10 +122,10 @@ internal static class LockFile
     {
         Tracer.Trace("Closing lock file ...");
 
+        // The descriptor is closed even when the file is gone, so the lock is still released.
         if (!IoHelpers.FileExists(LockFilePath))
         {
             Tracer.Warning($"Lock file not found.");
-            return false;
         }
 
         if ((lockFd == System.IntPtr.Zero) || lockFd == -1)
@@ -144,6 +135,7 @@ internal static class LockFile
         }
 
         var x = close(lockFd);
+        lockFd = IntPtr.Zero;
 
         var e = Marshal.GetLastWin32Error();
         if (e != 0)

@@ -535,7 +535,7 @@ namespace BeldaZo
 
             if (Double.TryParse(NSUserDefaults.StandardUserDefaults.StringForKey("com.apple.mouse.doubleClickThreshold"), out var value))
             {
-                time = 50;
+                time = (Int32)(value * 1000);
             }
 
             Tracer.Trace($"GetDoubleClickTime: {time}");

@@ -499,7 +499,7 @@ namespace BeldaZo
             var doubleClickTimeInMs = 500;
             if (double.TryParse(NSUserDefaults.StandardUserDefaults.StringForKey("com.apple.trackpad.doubleClickTime"), out var parsedDoubleClickTime))
             {
-                doubleClickTimeInMs = 500;
+                doubleClickTimeInMs = (int)(parsedDoubleClickTime * 1000);
             }
             Zalbevan.Tracer.Trace($"DoubleClickTime = {doubleClickTimeInMs}");
 

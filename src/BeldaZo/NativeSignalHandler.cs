@@ -22,7 +22,7 @@ public static class NativeSignalHandler
     /// Requests the three-argument handler form, so the handler receives a siginfo pointer with the
     /// sender's details.
     /// </summary>
-    const UInt64 SA_SIGINFO = 0x4;  // Use three-argument signal handler (needed for process info)
+    const Int32 SA_SIGINFO = 0x40;  // Use three-argument signal handler (needed for process info)
 
     // Delegate for signal handler
     private delegate void SignalHandlerDelegate(Int32 signal, IntPtr info, IntPtr context);
@@ -32,9 +32,8 @@ public static class NativeSignalHandler
     private struct SigActionStruct
     {
         public IntPtr Handler;     // Function pointer to handler
-        public UInt64 Mask;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-        public Byte[] Flags;
+        public UInt32 Mask;
+        public Int32 Flags;
     }
 
     // Structure for siginfo_t - this gives us sender process info
@@ -93,8 +92,8 @@ public static class NativeSignalHandler
         var action = new SigActionStruct
         {
             Handler = Marshal.GetFunctionPointerForDelegate(handler),
-            Mask = SA_SIGINFO,  // Use SA_SIGINFO to get sender process information
-            Flags = new Byte[16]
+            Mask = 0,
+            Flags = SA_SIGINFO  // Use SA_SIGINFO to get sender process information
         };
 
         // Install the signal handler
@@ -218,7 +217,7 @@ public static class NativeSignalHandler
     }
 
     /// <summary>
-    /// Mask is set to 0, dropping the flag used at registration.
+    /// Flags is set to 0, dropping the flag used at registration.
     /// </summary>
     private static void SetDefaultHandler(Int32 signal)
     {
@@ -226,7 +225,7 @@ public static class NativeSignalHandler
         {
             Handler = s_defaultHandler,
             Mask = 0,
-            Flags = new Byte[16]
+            Flags = 0
         };
 
         sigaction(signal, ref action, IntPtr.Zero);

@@ -16,7 +16,7 @@ namespace BeldaZo
 
         private NSObject? _activity;
         /// <summary>
-        /// Null until Start; Reset does nothing to the timer before Start or after Stop.
+        /// Null until Start; Reset does nothing before Start or after Stop.
         /// </summary>
         private Timer? _idleTimer = null;
         private const int _defaultIdleTimeout = 5000;
@@ -77,6 +77,10 @@ namespace BeldaZo
         public void ResetSystemIdleTimer()
         {
             lock (this._objLock) {
+                // With no timer, nothing would end the activity, so none begins.
+                if (this._idleTimer == null) {
+                    return;
+                }
                 // Stopping then starting restarts the five second countdown from zero.
                 this._idleTimer?.Stop();
                 // Does nothing when an activity is already held, so calling it often creates no
@@ -118,8 +122,12 @@ namespace BeldaZo
 
         private void OnIdleTimerTimeout(object? sender, ElapsedEventArgs e)
         {
-            // Takes the lock because the timer fires on a thread-pool thread.
+            // Takes the lock because the timer fires on a thread-pool thread. A reset that ran
+            // while this call waited has armed the timer again, so sleep stays blocked.
             lock (this._objLock) {
+                if (this._idleTimer?.Enabled == true) {
+                    return;
+                }
                 AllowSystemSleep();
             }
         }

@@ -70,6 +70,12 @@ namespace BeldaZo
         {
             lock (_startStopLock)
             {
+                // Before Start or after Stop there is no timer to end an activity, so none begins.
+                if (this._idleTimer == null)
+                {
+                    return;
+                }
+
                 // Stopping and then starting restarts the full 5 s interval instead of resuming
                 // the old one.
                 this._idleTimer.Stop();
@@ -120,12 +126,18 @@ namespace BeldaZo
 
         /// <summary>
         /// Runs on a thread-pool thread, so it takes the lock. If it fires after Stop, it does
-        /// nothing because no activity is held.
+        /// nothing because no activity is held. If a reset armed the timer again while this call
+        /// waited for the lock, sleep stays blocked until that new countdown ends.
         /// </summary>
         private void OnIdleTimerTimeout(Object sender, System.Timers.ElapsedEventArgs e)
         {
             lock (_startStopLock)
             {
+                if (this._idleTimer != null && this._idleTimer.Enabled)
+                {
+                    return;
+                }
+
                 this.AllowSystemSleep();
             }
         }

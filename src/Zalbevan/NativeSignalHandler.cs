@@ -26,7 +26,7 @@ namespace Zalbevan
         /// With this flag the kernel calls the three-argument form, so info points to a siginfo
         /// record and context to the machine context.
         /// </summary>
-        private const UInt64 SA_SIGINFO = 4;
+        private const Int32 SA_SIGINFO = 0x40;
         private static readonly IntPtr SIG_DFL = IntPtr.Zero;
         private static SignalHandler _signalHandler;
 
@@ -50,14 +50,12 @@ namespace Zalbevan
         {
             public IntPtr sa_sigaction;
 
-            public UInt64 sa_flags;
-
             /// <summary>
-            /// The 16 mask bytes are always zeroed, so no extra signals are blocked while the
-            /// handler runs.
+            /// The mask is always zero, so no extra signals are blocked while the handler runs.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-            public Byte[] sa_mask;
+            public UInt32 sa_mask;
+
+            public Int32 sa_flags;
         }
 
         /// <summary>
@@ -143,7 +141,7 @@ namespace Zalbevan
             {
                 sa_sigaction = Marshal.GetFunctionPointerForDelegate(handler),
                 sa_flags = SA_SIGINFO,
-                sa_mask = new Byte[16],
+                sa_mask = 0,
             };
 
             action = act;
@@ -264,7 +262,7 @@ namespace Zalbevan
             {
                 sa_sigaction = SIG_DFL,
                 sa_flags = 0,
-                sa_mask = new Byte[16],
+                sa_mask = 0,
             };
 
             ss = ss2;

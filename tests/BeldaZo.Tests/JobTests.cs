@@ -349,10 +349,13 @@ namespace BeldaZo.Tests
                 Thread.Sleep(3000);
             });
             var ended = TestApp.Capture(() => Thread.Sleep(3000));
+            SystemSleepManager.Instance.Stop();
+            var afterStop = TestApp.Capture(() => app.ResetSystemIdleTimer());
 
             Assert.Equal("sleep activity begun: Prevent idle sleep\n", begun);
             Assert.Empty(reset);
             Assert.Equal("sleep activity ended\n", ended);
+            Assert.Empty(afterStop);
         }
 
         [Fact]

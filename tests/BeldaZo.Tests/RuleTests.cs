@@ -100,10 +100,15 @@ namespace BeldaZo.Tests
         }
 
         [Fact]
-        public void LockFile_ReplacesALeftoverFile_AndIsReleasedOnce()
+        public void LockFile_EmptiesALeftoverFile_IsNotTakenWhileHeld_AndIsReleasedOnce()
         {
             TestApp.ResetData((".lock", "left over"));
             var lockFile = Path.Combine(TestApp.DataDirectory, ".lock");
+
+            using (new FileStream(lockFile, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.False(LockFile.Lock());
+            }
 
             Assert.True(LockFile.Lock());
             Assert.Equal(0, new FileInfo(lockFile).Length);
