@@ -161,7 +161,7 @@ internal static class LockFile
         if (!IoHelpers.FileExists(LockFilePath))
         {
             Tracer.Warning($"Nothing to delete, lock file not found.");
-            // A missing file counts as success, so Unlock and InitializeLockFile can go on.
+            // A missing file counts as success, so Unlock can go on.
             return true;
         }
         if (!IoHelpers.DeleteFile(LockFilePath))
