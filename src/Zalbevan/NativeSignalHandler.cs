@@ -127,28 +127,20 @@ namespace Zalbevan
             RegisterSignalHandler(SIGILL, handler);
             RegisterSignalHandler(SIGBUS, handler);
             Tracer.Trace("Native signal handlers registered");
-            return;
         }
 
         private static void RegisterSignalHandler(Int32 signal, SignalHandler handler)
         {
-            var action = new SignalStruct();
-
-            // ReSharper disable once JoinDeclarationAndInitializer
-            SignalStruct act;
-
-            act = new SignalStruct
+            var action = new SignalStruct
             {
                 sa_sigaction = Marshal.GetFunctionPointerForDelegate(handler),
                 sa_flags = SA_SIGINFO,
                 sa_mask = 0,
             };
 
-            action = act;
             // The previous action is not kept (oldAction is null), so it cannot be restored later,
             // and the return value is not checked.
             sigaction(signal, ref action, IntPtr.Zero);
-            return;
         }
 
         private static void HandleSignal(Int32 signal, IntPtr info, IntPtr context)
@@ -254,37 +246,31 @@ namespace Zalbevan
 
         private static void SetDefaultHandler(Int32 signal)
         {
-            // ReSharper disable once JoinDeclarationAndInitializer
-            SignalStruct ss;
-            var ss2 = new SignalStruct();
-
-            ss2 = new SignalStruct
+            var action = new SignalStruct
             {
                 sa_sigaction = SIG_DFL,
                 sa_flags = 0,
                 sa_mask = 0,
             };
 
-            ss = ss2;
-            sigaction(signal, ref ss, IntPtr.Zero);
-            return;
+            sigaction(signal, ref action, IntPtr.Zero);
         }
 
         private static String GetProcessNameByPid(Int32 pid)
         {
             const String UnknownPath = "Unknown";
-            var pathBuffer = UnknownPath;
+            var processPath = UnknownPath;
 
             try
             {
                 // 0x1000 = 4096 characters; the capacity is passed as the buffer size.
-                var sb = new StringBuilder(0x1000);
+                var pathBuffer = new StringBuilder(0x1000);
 
                 // proc_pidpath returns the path length on success and 0 or less on failure, in
                 // which case "Unknown" is kept.
-                if (proc_pidpath(pid, sb, (UInt32)sb.Capacity) > 0)
+                if (proc_pidpath(pid, pathBuffer, (UInt32)pathBuffer.Capacity) > 0)
                 {
-                    pathBuffer = sb.ToString();
+                    processPath = pathBuffer.ToString();
                 }
             }
             catch (Exception ex)
@@ -292,7 +278,7 @@ namespace Zalbevan
                 Tracer.Warning($"Unable to get process name by pid: {pid}, exception: ", ex);
             }
 
-            return pathBuffer;
+            return processPath;
         }
 
         private static String GetSignalName(Int32 signal)
