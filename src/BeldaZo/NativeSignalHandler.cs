@@ -154,15 +154,15 @@ public static class NativeSignalHandler
                 var varName = keyVars[i];
                 crashReport.AppendLine($"{varName}={Environment.GetEnvironmentVariable(varName) ?? ""}");
             }
-            var allConfigs = Environment.GetEnvironmentVariable("DYLD_LIBRARY_PATH");
+            var dyldLibraryPath = Environment.GetEnvironmentVariable("DYLD_LIBRARY_PATH");
             crashReport.AppendLine($"DYLD_LIBRARY_PATH=");
             // An unset variable yields one empty entry. A value like "/a:/b" yields two indented
             // lines, "  /a" and "  /b".
-            var configs = (allConfigs ?? "").Split(':');
-            for (var i = 0; i < configs.Length; i++)
+            var libraryPaths = (dyldLibraryPath ?? "").Split(':');
+            for (var i = 0; i < libraryPaths.Length; i++)
             {
-                var varName = configs[i];
-                crashReport.AppendLine($"  {varName}");
+                var libraryPath = libraryPaths[i];
+                crashReport.AppendLine($"  {libraryPath}");
             }
 
             // Capture managed stack trace
