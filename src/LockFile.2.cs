@@ -14,10 +14,9 @@ internal static class LockFile
     /// </summary>
     private const int O_RDONLY = 0;
     /// <summary>
-    /// Passed straight to open(); the code treats it as read-write, create and truncate, as the
-    /// name says.
+    /// Passed straight to open(), which then takes an exclusive lock on the file as it opens it.
     /// </summary>
-    private const int O_RDWR_CREAT_TRUNC = 32;
+    private const int O_EXLOCK = 32;
     private static readonly string LockFileName = Path.Combine(Zalbevan.Helpers.GetZalbevanDataDirectory(), ".appInstance.lock");
 
     [DllImport("libc", EntryPoint = "open", SetLastError = true)]
@@ -90,7 +89,7 @@ internal static class LockFile
     {
         Zalbevan.Tracer.Trace("Open application lock file");
 
-        fd = open(LockFileName, O_RDWR_CREAT_TRUNC);
+        fd = open(LockFileName, O_EXLOCK);
 
         // On .NET, errno can be accessed as Marshal.GetLastPInvokeError() or Marshal.GetLastWin32Error()
         var err = Marshal.GetLastWin32Error();
@@ -125,7 +124,7 @@ internal static class LockFile
             return false;
         }
 
-        var r = close(fd);
+        var result = close(fd);
         fd = IntPtr.Zero;
 
         // On .NET, errno can be accessed as Marshal.GetLastPInvokeError() or Marshal.GetLastWin32Error()
@@ -138,7 +137,7 @@ internal static class LockFile
             return false;
         }
 
-        if (r != 0) {
+        if (result != 0) {
             Zalbevan.Tracer.Warning("Error closing application lock file, unknown error");
             return false;
         }

@@ -134,7 +134,7 @@ internal static class LockFile
             return false;
         }
 
-        var x = close(lockFd);
+        var result = close(lockFd);
         lockFd = IntPtr.Zero;
 
         var e = Marshal.GetLastWin32Error();
@@ -144,7 +144,7 @@ internal static class LockFile
             return false;
         }
 
-        if (x != 0)
+        if (result != 0)
         {
             Tracer.Warning($"Failed to close lock file -- or was already closed?");
             return false;
