@@ -85,17 +85,17 @@ namespace BeldaZo
 
             if (this.appDelegate.UpdateAvailable)
             {
-                var menuItem1 = new NSMenuItem(this.localizationEngine.FormatString(nameof(Strings.Menu_UpdateZalbevan), this.appDelegate.UpdateAvailableVersion));
-                menuItem1.Activated += (sender, e) => { this.UpdateMenuItemClicked(); };
+                var updateMenuItem = new NSMenuItem(this.localizationEngine.FormatString(nameof(Strings.Menu_UpdateZalbevan), this.appDelegate.UpdateAvailableVersion));
+                updateMenuItem.Activated += (sender, e) => { this.UpdateMenuItemClicked(); };
 
-                this.menu.AddItem(menuItem1);
+                this.menu.AddItem(updateMenuItem);
             }
 
-            var menuItem = new NSMenuItem(Strings.Menu_OpenZalbevan) { RepresentedObject = new NSString(nameof(this.OpenZalbevanClicked)) };
+            var openZalbevanMenuItem = new NSMenuItem(Strings.Menu_OpenZalbevan) { RepresentedObject = new NSString(nameof(this.OpenZalbevanClicked)) };
 
-            menuItem.Activated += (sender, e) => { this.OpenZalbevanClicked(); };
+            openZalbevanMenuItem.Activated += (sender, e) => { this.OpenZalbevanClicked(); };
 
-            this.menu.AddItem(menuItem);
+            this.menu.AddItem(openZalbevanMenuItem);
 
             // The profile section appears only while a device of this family is connected, and is
             // rebuilt away when it disconnects.
@@ -103,13 +103,13 @@ namespace BeldaZo
             {
                 this.menu.AddItem(NSMenuItem.SeparatorItem);
                 this.menu.AddItem(new NSMenuItem(Strings.Menu_Profiles));
-                var menuItem2 = new NSMenuItem(Strings.Menu_Profiles1);
+                var applicationProfilesMenuItem = new NSMenuItem(Strings.Menu_Profiles1);
 
-                menuItem2.RepresentedObject = new NSString("ProfilesMenuItem");
-                this.menu.AddItem(menuItem2);
+                applicationProfilesMenuItem.RepresentedObject = new NSString("ProfilesMenuItem");
+                this.menu.AddItem(applicationProfilesMenuItem);
                 // The submenu must exist before AddProfileMenuItems, which adds into it directly.
-                menuItem2.Submenu = new NSMenu(Strings.Menu_Profiles1);
-                this.AddProfileMenuItems(menuItem2);
+                applicationProfilesMenuItem.Submenu = new NSMenu(Strings.Menu_Profiles1);
+                this.AddProfileMenuItems(applicationProfilesMenuItem);
             }
 
             this.menu.AddItem(NSMenuItem.SeparatorItem);
@@ -358,14 +358,14 @@ namespace BeldaZo
         /// </summary>
         private void AddDeviceListMenuItem()
         {
-            var deviceList1 = this.zalbevanService.ZalbevanService1.DeviceManager.GetDevices();
+            var zalbevan1Devices = this.zalbevanService.ZalbevanService1.DeviceManager.GetDevices();
 
-            if (deviceList1.Length == 0 || deviceList1[0] == null)
+            if (zalbevan1Devices.Length == 0 || zalbevan1Devices[0] == null)
             {
                 return;
             }
 
-            var productName = deviceList1[0].Type.GetDisplayName();
+            var productName = zalbevan1Devices[0].Type.GetDisplayName();
             var deviceListMenuItem = new NSMenuItem(productName);
 
             deviceListMenuItem.Submenu = new NSMenu(productName);

@@ -80,7 +80,7 @@ namespace BeldaZo
 
         private void UpdateMenuItems()
         {
-            NSMenuItem openZalbevanMenuItem, devicesMenuItem, suportMenuItem, legalMenuItem, versionMenuItem, troubleshooterMenuItem, quitMenuItem;
+            NSMenuItem openZalbevanMenuItem, devicesMenuItem, supportMenuItem, legalMenuItem, versionMenuItem, troubleshooterMenuItem, quitMenuItem;
 
             // The whole menu is rebuilt on each update. Handlers are attached only to the new
             // items, so repeated rebuilds never stack handlers on one item.
@@ -127,10 +127,10 @@ namespace BeldaZo
 
             this.menu.AddItem(NSMenuItem.SeparatorItem);
             
-            suportMenuItem = new NSMenuItem(StringResources.Lookup(33751));
-            suportMenuItem.RepresentedObject = new NSString("Support");
-            suportMenuItem.Activated += this.SupportMenuItem_Activated;
-            this.menu.AddItem(suportMenuItem);
+            supportMenuItem = new NSMenuItem(StringResources.Lookup(33751));
+            supportMenuItem.RepresentedObject = new NSString("Support");
+            supportMenuItem.Activated += this.SupportMenuItem_Activated;
+            this.menu.AddItem(supportMenuItem);
 
             legalMenuItem = new NSMenuItem(StringResources.Lookup(33702));
             legalMenuItem.RepresentedObject = new NSString("Legal");
@@ -446,16 +446,16 @@ namespace BeldaZo
 
         private void AddDevicesMenuItems()
         {
-            var devices1 = this.zalbevanService.ZalbevanService1.DeviceManager.GetDevices();
+            var zalbevan1Devices = this.zalbevanService.ZalbevanService1.DeviceManager.GetDevices();
             // If there are no devices, or the first slot is null, nothing is added. Otherwise one
             // heading, taken from the first device's type, stands for all of these devices.
-            if(devices1.Length == 0 || devices1[0] == null)
+            if(zalbevan1Devices.Length == 0 || zalbevan1Devices[0] == null)
             {
                 return;
             }
 
             //Create LD 1.0 menu
-            var deviceHeadingTitle = devices1[0].Type.GetDisplayName();
+            var deviceHeadingTitle = zalbevan1Devices[0].Type.GetDisplayName();
             var deviceHeadingMenuItem = new NSMenuItem(deviceHeadingTitle);
             deviceHeadingMenuItem.Submenu = new NSMenu(deviceHeadingTitle);
             deviceHeadingMenuItem.Tag = 1;
