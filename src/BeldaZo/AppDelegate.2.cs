@@ -199,9 +199,9 @@ namespace BeldaZo
         /// Returns true only when a foreign owner was found and a chown was attempted, whether or
         /// not it worked. An unreadable entry returns false, so the scan goes on to the next one.
         /// </summary>
-        private static Boolean TryFixFolder(String path, NSFileManager fileManager, ref (String, String) tuple)
+        private static Boolean TryFixFolder(String path, NSFileManager fileManager, ref (String, String) folderInfo)
         {
-            (var currentUser, var configFolderPath) = tuple;
+            (var currentUser, var configFolderPath) = folderInfo;
 
             NSError error = null;
 
@@ -237,14 +237,14 @@ namespace BeldaZo
                 // config folder, not just the path that failed. The group is fixed to staff.
                 var script = $"do shell script \"sudo chown -R {QuoteForShellScript(currentUser + ":staff")} {QuoteForShellScript(configFolderPath)}\" with administrator privileges";
 
-                String error2 = null;
+                String scriptError = null;
 
-                // error2 receives the script error text that the following check looks at.
-                AppleScript.TryRun(script, null, null, ref error2);
+                // scriptError receives the script error text that the following check looks at.
+                AppleScript.TryRun(script, null, null, ref scriptError);
 
-                Tracer.Trace($"EnsureConfigFolderPermissions(): sudo returned error: '{error2}'");
+                Tracer.Trace($"EnsureConfigFolderPermissions(): sudo returned error: '{scriptError}'");
 
-                if (error2 != String.Empty)
+                if (scriptError != String.Empty)
                 {
                     Tracer.Warning("EnsureConfigFolderPermissions(): Failed to fix folder permissions.");
                 }
@@ -280,7 +280,7 @@ namespace BeldaZo
             {
                 // The image is only reassigned when it differs, which avoids redundant redraws of
                 // the status item.
-                if (this.statusBarItem.Button.Image != (NSImage)itemImage)
+                if (this.statusBarItem.Button.Image != itemImage)
                 {
                     this.statusBarItem.Button.Image = NSImage.ImageNamed(iconName);
                 }
