@@ -3,29 +3,29 @@ using System.IO;
 using System.Reflection;
 
 internal class EmbeddedData {
-	public static int GetInt(int a) {
-		return EmbeddedData.ResourceTables.Instance.Ints[a];
+	public static int GetInt(int index) {
+		return EmbeddedData.ResourceTables.Instance.Ints[index];
 	}
 
-	public static long GetLong(int a) {
-		return EmbeddedData.ResourceTables.Instance.Longs[a];
+	public static long GetLong(int index) {
+		return EmbeddedData.ResourceTables.Instance.Longs[index];
 	}
 
-	public static float GetFloat(int a) {
-		return EmbeddedData.ResourceTables.Instance.Floats[a];
+	public static float GetFloat(int index) {
+		return EmbeddedData.ResourceTables.Instance.Floats[index];
 	}
 
-	public static double GetDouble(int a) {
-		return EmbeddedData.ResourceTables.Instance.Doubles[a];
+	public static double GetDouble(int index) {
+		return EmbeddedData.ResourceTables.Instance.Doubles[index];
 	}
 
-	public static System.Array LoadArray(byte[] a) {
-		System.IO.Stream stream = StreamDecompressor.du(new System.IO.MemoryStream(a));
+	public static System.Array LoadArray(byte[] data) {
+		System.IO.Stream stream = StreamDecompressor.du(new System.IO.MemoryStream(data));
 		try {
 			return EmbeddedData.ResourceTables.ReadArray(stream);
 		} finally {
 			if (stream != null) {
-				((IDisposable)stream).Dispose();
+				stream.Dispose();
 			}
 		}
 	}
@@ -57,8 +57,8 @@ internal class EmbeddedData {
 		/// Layout is fixed: int, long, float and double tables in that order, each led by a masked
 		/// count. A count of zero or less leaves that table null, so its getter throws.
 		/// </summary>
-		private void Load(Stream a) {
-			BinaryReader binaryReader = new BinaryReader(a);
+		private void Load(Stream stream) {
+			BinaryReader binaryReader = new BinaryReader(stream);
 			int num = binaryReader.ReadInt32() ^ 2146290229;
 			if (num > 0) {
 				this.Ints = new int[num];
@@ -95,67 +95,67 @@ internal class EmbeddedData {
 		/// Type codes 1 and 2 return byte and char arrays directly; the type name is still read so
 		/// the stream stays aligned.
 		/// </summary>
-		internal static Array ReadArray(Stream a) {
-			BinaryReader binaryReader = new BinaryReader(a);
+		internal static Array ReadArray(Stream stream) {
+			BinaryReader binaryReader = new BinaryReader(stream);
 			int num = binaryReader.ReadInt32() ^ 848225909;
-			string text = binaryReader.ReadString();
-			byte b = binaryReader.ReadByte();
-			if (b == 1) {
+			string typeName = binaryReader.ReadString();
+			byte typeCode = binaryReader.ReadByte();
+			if (typeCode == 1) {
 				byte[] array = new byte[num];
 				binaryReader.Read(array, 0, num);
 				return array;
 			}
-			if (b == 2) {
+			if (typeCode == 2) {
 				return binaryReader.ReadChars(num);
 			}
 			// Throws if the named type cannot be resolved.
-			Array array2 = Array.CreateInstance(Type.GetType(text, true), num);
-			ResourceTables.FillArray(b, array2, num, binaryReader);
+			Array array2 = Array.CreateInstance(Type.GetType(typeName, true), num);
+			ResourceTables.FillArray(typeCode, array2, num, binaryReader);
 			return array2;
 		}
 
-		private static void FillArray(byte a, Array b, int c, BinaryReader d) {
-			for (int i = 0; i < c; i++) {
+		private static void FillArray(byte typeCode, Array array, int count, BinaryReader reader) {
+			for (int i = 0; i < count; i++) {
 				object value;
-				switch (a) {
+				switch (typeCode) {
 				case 3:
-					value = d.ReadBoolean();
+					value = reader.ReadBoolean();
 					break;
 				case 4:
-					value = d.ReadDouble();
+					value = reader.ReadDouble();
 					break;
 				case 5:
-					value = d.ReadInt16();
+					value = reader.ReadInt16();
 					break;
 				case 6:
-					value = d.ReadInt32();
+					value = reader.ReadInt32();
 					break;
 				case 7:
-					value = d.ReadInt64();
+					value = reader.ReadInt64();
 					break;
 				case 8:
-					value = d.ReadSByte();
+					value = reader.ReadSByte();
 					break;
 				case 9:
-					value = d.ReadSingle();
+					value = reader.ReadSingle();
 					break;
 				case 10:
-					value = d.ReadUInt16();
+					value = reader.ReadUInt16();
 					break;
 				case 11:
-					value = d.ReadUInt32();
+					value = reader.ReadUInt32();
 					break;
 				case 12:
-					value = d.ReadUInt64();
+					value = reader.ReadUInt64();
 					break;
 				case 13:
-					value = d.ReadDecimal();
+					value = reader.ReadDecimal();
 					break;
 				default:
 					throw new InvalidOperationException();
 				}
 				// The element type must accept the boxed value, or SetValue throws.
-				b.SetValue(value, i);
+				array.SetValue(value, i);
 			}
 		}
 
