@@ -85,7 +85,7 @@ namespace BeldaZo.Tests
             var printed = TestApp.Capture(() => TestApp.Launch());
 
             Assert.Contains("alert: SERVICE PERMISSIONS REQUEST!", printed);
-            Assert.Equal("root", TestApp.Owner(profiles));
+            Assert.Equal("root", new Foundation.NSFileManager().GetAttributes(profiles, out _).OwnerAccountName);
 
             // Without osascript the repair fails, and that is traced.
             Process.Start("chown", $"daemon \"{profiles}\"").WaitForExit();
@@ -100,7 +100,7 @@ namespace BeldaZo.Tests
                 TestApp.SetUp();
             }
 
-            Assert.Equal("daemon", TestApp.Owner(profiles));
+            Assert.Equal("daemon", new Foundation.NSFileManager().GetAttributes(profiles, out _).OwnerAccountName);
         }
 
         [Fact]

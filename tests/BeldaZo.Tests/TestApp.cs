@@ -131,14 +131,6 @@ namespace BeldaZo.Tests
                 }
             }
         }
-
-        public static String Owner(String path)
-        {
-            using (var stat = Process.Start(new ProcessStartInfo("stat", $"-c %U \"{path}\"") { RedirectStandardOutput = true }))
-            {
-                return stat.StandardOutput.ReadToEnd().Trim();
-            }
-        }
     }
 
     /// <summary>The program started as its own process, commands typed on its standard input.</summary>
